@@ -53,6 +53,7 @@ namespace ExchPstExport.EWS.Tests
         {
             server.Stop();
             Directory.Delete(data, true);
+            ConfigurationManager.AppSettings.Remove("EWSNumItems");
         }
 
         private static void Copy(string from, string to)
@@ -155,6 +156,78 @@ namespace ExchPstExport.EWS.Tests
             Status status = Save(dal, inbox);
             Assert.Equal(1u, status.Processed);
             Assert.Contains("Subject: Welcome", Written().Single());
+        }
+
+        // Re-implements the interface EwsDAL calls through, so casts to ExchangeServiceBinding still work.
+        private class FlakyBinding : ExchangeServiceBinding, Interfaces.IExchangeServiceBinding
+        {
+            public int Failures, Largest;
+
+            public new SyncFolderItemsResponseType SyncFolderItems(SyncFolderItemsType request)
+            {
+                Largest = Math.Max(Largest, request.MaxChangesReturned);
+                return base.SyncFolderItems(request);
+            }
+
+            public new GetItemResponseType GetItem(GetItemType request)
+            {
+                if (Failures-- > 0) throw new WebException("dropped");
+                return base.GetItem(request);
+            }
+        }
+
+        private static FlakyBinding Flaky(EEWizDAL dal)
+        {
+            FieldInfo field = typeof(EwsDAL).GetField("exBinding", BindingFlags.NonPublic | BindingFlags.Instance);
+            var real = (ExchangeServiceBinding)field.GetValue(dal);
+            var flaky = new FlakyBinding { Url = real.Url, Credentials = real.Credentials, Proxy = real.Proxy, ExchangeImpersonation = real.ExchangeImpersonation, RequestServerVersionValue = real.RequestServerVersionValue };
+            field.SetValue(dal, flaky);
+            return flaky;
+        }
+
+        [Fact]
+        public void FailedBatchIsFetchedAgainItemByItemAndALoneFailureIsCounted()
+        {
+            EEWizDAL dal = Dal("alice@example.com", true);
+            Tree inbox = Find(dal.GetFolders(), "Inbox");
+            Flaky(dal).Failures = 2;
+            Status status = Save(dal, inbox);
+            // The skipped appointment is counted in the failed batch and again after the rewind.
+            Assert.Equal(new uint[] { 2, 1, 2, 5 }, new[] { status.Processed, status.Failed, status.Skipped, status.Total });
+            Assert.Equal(2, Written().Length);
+        }
+
+        [Fact]
+        public void NumItemsSettingSetsTheSyncBatchSize()
+        {
+            ConfigurationManager.AppSettings["EWSNumItems"] = "1";
+            EEWizDAL dal = Dal("alice@example.com", true);
+            Tree inbox = Find(dal.GetFolders(), "Inbox");
+            FlakyBinding binding = Flaky(dal);
+            Assert.Equal(3u, Save(dal, inbox).Processed);
+            Assert.Equal(1, binding.Largest);
+        }
+
+        [Fact]
+        public void MarkerGoesIntoTheFirstEmptySlotAndIsFoundThere()
+        {
+            EEWizDAL dal = Dal("alice@example.com", true);
+            Tree inbox = Find(dal.GetFolders(), "Inbox");
+            ExchangeServiceBinding binding = EWSUtil.GetExchangeServerBinding(url, "alice", "pw", "example.com");
+            Func<ItemType> welcome = () =>
+            {
+                System.Collections.Generic.List<ItemType> created, updated;
+                System.Collections.Generic.List<ItemIdType> deleted;
+                string state = "";
+                EWSUtil.SyncFolderItemsWithChange(binding, new FolderIdType { Id = inbox.ID }, ref state, ((EwsDAL)dal).GetItemResponseShapeType(true), out created, out updated, out deleted, 10);
+                return created.Single(i => i.Subject == "Welcome");
+            };
+            const string mapi = "00062004-0000-0000-C000-000000000046";
+            EWSUtil.UpdateItem(binding, welcome().ItemId, mapi, 32847, "kept");
+            EWSUtil.UpdateItem(binding, welcome().ItemId, mapi, 32848, " ");
+            Assert.Equal(3u, Save(dal, inbox).Processed);
+            Assert.Equal(new[] { "kept", "255DAA0D-B0AF-4640-AEBB-4039B07E5F3B" }, welcome().ExtendedProperty.Select(p => (string)p.Item).Take(2));
+            Assert.Equal(4u, Save(dal, inbox).Skipped);
         }
 
         [Fact]
