@@ -70,10 +70,10 @@ namespace ExchPstExport.EWS
         {
             ExchangeServiceBinding esb = new ExchangeServiceBinding();
             string useproxy = System.Configuration.ConfigurationManager.AppSettings["EWSBypassProxy"];
-            // Only the exact, case-sensitive value "false" in EWSBypassProxy switches the shared
+            // Only the exact, case-sensitive value "true" in EWSBypassProxy switches the shared
             // proxy to a direct connection. A missing setting or any other value leaves UseProxy
             // as it is.
-            if (useproxy != null && useproxy == "false")
+            if (useproxy != null && useproxy == "true")
             {
                 UseProxy.DisableProxy(false);
             }
@@ -418,8 +418,8 @@ namespace ExchPstExport.EWS
                     szParentFolderId = GetRootFolderId(esb);
                 }
 
-                // GetFolder searches with deep traversal, so a segment may match a folder at any
-                // depth beneath the parent, not only a direct child.
+                // GetFolder searches with shallow traversal, so a segment matches only a direct
+                // child of the parent.
                 retFolder = GetFolder(esb, szParentFolderId, folderNames[i]);
                 if (retFolder == null)
                     return null;
@@ -432,7 +432,7 @@ namespace ExchPstExport.EWS
         /// <summary>
         /// Finds one folder under a parent id whose display name equals szFolderName, ignoring
         /// case. FullString containment mode makes the Contains restriction an exact whole-name
-        /// match rather than a substring test. The search is deep, and when several folders match,
+        /// match rather than a substring test. The search is shallow, and when several folders match,
         /// the first one returned is used. Returns null when the binding or name is null, when the
         /// response is not Success, or when nothing matches.
         /// </summary>
@@ -468,7 +468,7 @@ namespace ExchPstExport.EWS
             restriction.Item = containsExpression;
 
             FindFolderType findFolderRequest = new FindFolderType();
-            findFolderRequest.Traversal = FolderQueryTraversalType.Deep;
+            findFolderRequest.Traversal = FolderQueryTraversalType.Shallow;
             findFolderRequest.ParentFolderIds = parentFolderIds;
             findFolderRequest.FolderShape = folderShape;
             findFolderRequest.Restriction = restriction;

@@ -697,7 +697,7 @@ namespace ExchPstExport.EWS
 
                 if (!String.IsNullOrWhiteSpace(config))
                 {
-                    int.TryParse(config, out numItems);
+                    if (!int.TryParse(config, out numItems)) numItems = EWS_NUM_ITEMS;
                 }
             }
 
@@ -708,7 +708,7 @@ namespace ExchPstExport.EWS
 
                 if (!String.IsNullOrWhiteSpace(config))
                 {
-                    int.TryParse(config, out numItemsMax);
+                    if (!int.TryParse(config, out numItemsMax)) numItemsMax = EWS_NUM_ITEMS_MAX;
                 }
             }
 
@@ -1220,7 +1220,7 @@ namespace ExchPstExport.EWS
         /// </summary>
         DateTime UpdateUIIfRequired(EmailUpdateDelegate upemailD, DateTime folderStartTime)
         {
-            if ((DateTime.Now - folderStartTime).Seconds > 1)
+            if ((DateTime.Now - folderStartTime).TotalSeconds > 1)
             {
                 upemailD(String.Empty);
                 folderStartTime = DateTime.Now;

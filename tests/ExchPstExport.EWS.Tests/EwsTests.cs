@@ -54,6 +54,7 @@ namespace ExchPstExport.EWS.Tests
             server.Stop();
             Directory.Delete(data, true);
             ConfigurationManager.AppSettings.Remove("EWSNumItems");
+            ConfigurationManager.AppSettings.Remove("EWSBypassProxy");
         }
 
         private static void Copy(string from, string to)
@@ -276,6 +277,7 @@ namespace ExchPstExport.EWS.Tests
             ExchangeServiceBinding binding = EWSUtil.GetExchangeServerBinding("127.0.0.1", "alice", "pw", "example.com", false, port);
             BaseFolderType projects = EWSUtil.GetFolderByPath(binding, "Inbox/Projects");
             Assert.Equal("Projects", projects.DisplayName);
+            Assert.Null(EWSUtil.GetFolderByPath(binding, "Projects"));
             var created = new System.Collections.Generic.List<ItemType>();
             System.Collections.Generic.List<ItemType> updated;
             System.Collections.Generic.List<ItemIdType> deleted;
@@ -304,6 +306,8 @@ namespace ExchPstExport.EWS.Tests
         {
             UseProxy.DisableProxy(true);
             WebProxy before = UseProxy.Proxy;
+            ConfigurationManager.AppSettings["EWSBypassProxy"] = "false";
+            Assert.Same(before, EWSUtil.GetExchangeServerBinding(url, "alice", "pw", "example.com").Proxy);
             UseProxy.CheckException(Fail("http://127.0.0.1:" + port + "/missing", true));
             Assert.Same(before, UseProxy.Proxy);
             UseProxy.CheckException(Fail(url, false));
