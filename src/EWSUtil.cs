@@ -69,11 +69,11 @@ namespace ExchPstExport.EWS
         public static ExchangeServiceBinding GetExchangeServerBinding(string exchangePath, string user, string password, string domain)
         {
             ExchangeServiceBinding esb = new ExchangeServiceBinding();
-            string useproxy = System.Configuration.ConfigurationManager.AppSettings["EWSBypassProxy"];
+            string bypassProxy = System.Configuration.ConfigurationManager.AppSettings["EWSBypassProxy"];
             // Only the exact, case-sensitive value "true" in EWSBypassProxy switches the shared
             // proxy to a direct connection. A missing setting or any other value leaves UseProxy
             // as it is.
-            if (useproxy != null && useproxy == "true")
+            if (bypassProxy != null && bypassProxy == "true")
             {
                 UseProxy.DisableProxy(false);
             }
@@ -114,14 +114,14 @@ namespace ExchPstExport.EWS
             // asks the server for all items from the start; on success, syncState holds the state
             // to pass on the next round. The return value is IncludesLastItemInRange, so callers
             // loop until it is true, and each round brings at most numItems changes.
-            SyncFolderItemsType request1 = new SyncFolderItemsType();
-            request1.ItemShape = responseShape;
+            SyncFolderItemsType request = new SyncFolderItemsType();
+            request.ItemShape = responseShape;
 
-            request1.MaxChangesReturned = numItems;
+            request.MaxChangesReturned = numItems;
 
-            request1.SyncFolderId = new TargetFolderIdType();
-            request1.SyncFolderId.Item = syncFolderId;
-            request1.SyncState = syncState;
+            request.SyncFolderId = new TargetFolderIdType();
+            request.SyncFolderId.Item = syncFolderId;
+            request.SyncState = syncState;
             // The out lists start as null and are only created when the first change of their kind
             // arrives, so a caller must null-check each one even after a successful call.
             createdItems = null;
@@ -130,7 +130,7 @@ namespace ExchPstExport.EWS
             SyncFolderItemsResponseMessageType responseMessage;
             try
             {
-                SyncFolderItemsResponseType response = RateLimiter.General.Call(() => { return binding.SyncFolderItems(request1); });
+                SyncFolderItemsResponseType response = RateLimiter.General.Call(() => { return binding.SyncFolderItems(request); });
                 // Missing or empty response structures are reported as an ArgumentException naming
                 // the missing part, not as a server error.
                 if (response == null)
@@ -175,8 +175,8 @@ namespace ExchPstExport.EWS
             {
                 // ItemsElementName runs parallel to Items and tells which kind of change the entry
                 // at the same index is; entries of any other kind are skipped.
-                ItemsChoiceType2 itemeType = responseMessage.Changes.ItemsElementName[i];
-                switch (itemeType)
+                ItemsChoiceType2 changeType = responseMessage.Changes.ItemsElementName[i];
+                switch (changeType)
                 {
                     case ItemsChoiceType2.Create:
                         if (createdItems == null)
@@ -245,9 +245,9 @@ namespace ExchPstExport.EWS
             PathToExtendedFieldType ptReadReceiptRequested = new PathToExtendedFieldType();
             ptReadReceiptRequested.PropertyTag = "0x0E69"; // PidTagReadReceiptRequested
             ptReadReceiptRequested.PropertyType = MapiPropertyTypeType.Boolean;
-            PathToExtendedFieldType ptOM = new PathToExtendedFieldType();
-            ptOM.PropertyTag = "0x65E0"; 
-            ptOM.PropertyType = MapiPropertyTypeType.Binary;
+            PathToExtendedFieldType ptSourceKey = new PathToExtendedFieldType();
+            ptSourceKey.PropertyTag = "0x65E0"; 
+            ptSourceKey.PropertyType = MapiPropertyTypeType.Binary;
             PathToExtendedFieldType ptOriginatorEmailAddress = new PathToExtendedFieldType();
             ptOriginatorEmailAddress.PropertyTag = "0x1035"; // PidTagOriginatorEmailAddress
             ptOriginatorEmailAddress.PropertyType = MapiPropertyTypeType.String;
@@ -258,7 +258,7 @@ namespace ExchPstExport.EWS
             // each item's ExtendedProperty array when they are set on that item.
             BasePathToElementType[] pathelement = new BasePathToElementType[] {
                 ptOriginatorEmailAddress,
-                ptOM,
+                ptSourceKey,
                  ptSenderName, 
                  ptReadReceiptRequested, 
                  sourcepath,
@@ -307,11 +307,11 @@ namespace ExchPstExport.EWS
             GetItemType git = new GetItemType();
             git.ItemShape = new ItemResponseShapeType();
             git.ItemShape.BaseShape = DefaultShapeNamesType.Default;
-            PathToExtendedFieldType ptOM = new PathToExtendedFieldType();
-            ptOM.PropertyTag = "0x65E0";
-            ptOM.PropertyType = MapiPropertyTypeType.Binary;
+            PathToExtendedFieldType ptSourceKey = new PathToExtendedFieldType();
+            ptSourceKey.PropertyTag = "0x65E0";
+            ptSourceKey.PropertyType = MapiPropertyTypeType.Binary;
             BasePathToElementType[] pathelement = new BasePathToElementType[] {
-                ptOM
+                ptSourceKey
             };
             git.ItemShape.AdditionalProperties = pathelement;
             git.ItemIds = items.ToArray();
@@ -509,15 +509,15 @@ namespace ExchPstExport.EWS
             {
                 return null;
             }
-            DistinguishedFolderIdType[] folderFlder = new DistinguishedFolderIdType[1];
-            folderFlder[0] = new DistinguishedFolderIdType();
-            folderFlder[0].Id = folderType;
+            DistinguishedFolderIdType[] folderIds = new DistinguishedFolderIdType[1];
+            folderIds[0] = new DistinguishedFolderIdType();
+            folderIds[0].Id = folderType;
 
             FolderResponseShapeType folderShape = new FolderResponseShapeType();
             folderShape.BaseShape = DefaultShapeNamesType.AllProperties;
 
             GetFolderType gftRoot = new GetFolderType();
-            gftRoot.FolderIds = folderFlder;
+            gftRoot.FolderIds = folderIds;
             gftRoot.FolderShape = folderShape;
 
             GetFolderResponseType response = RateLimiter.General.Call(() => { return esb.GetFolder(gftRoot); });
@@ -543,13 +543,13 @@ namespace ExchPstExport.EWS
             folderId[0].Id = strParentFolderId;
 
             #region Included in all request
-            PathToExtendedFieldType entryIdtemp = new PathToExtendedFieldType();
-            entryIdtemp.PropertyTag = "0x65E0";
-            entryIdtemp.PropertyType = MapiPropertyTypeType.Binary;
+            PathToExtendedFieldType ptSourceKey = new PathToExtendedFieldType();
+            ptSourceKey.PropertyTag = "0x65E0";
+            ptSourceKey.PropertyType = MapiPropertyTypeType.Binary;
 
             FolderResponseShapeType folderShape = new FolderResponseShapeType();
             folderShape.BaseShape = DefaultShapeNamesType.AllProperties;
-            folderShape.AdditionalProperties = new BasePathToElementType[] { entryIdtemp };
+            folderShape.AdditionalProperties = new BasePathToElementType[] { ptSourceKey };
             #endregion
 
             FindFolderType fft = new FindFolderType();
@@ -705,7 +705,7 @@ namespace ExchPstExport.EWS
         /// These hold the window length, pause and idle gap in milliseconds. The constructor always
         /// goes through Reset, so these initial values are replaced before any use.
         /// </summary>
-        private int _duraction = 10000;
+        private int _duration = 10000;
         private int _sleepingPeriod = 3000;
         private int _restPeriod = 1000;
         /// <summary>
@@ -733,7 +733,7 @@ namespace ExchPstExport.EWS
         /// threshold below 1 become Int32.MaxValue and the rest period becomes 0. With these
         /// defaults there is one window of about 24.8 days, so calls are effectively not throttled.
         /// </summary>
-        private static void LoadFromConfiguaration(out int EWSMaxBurstTime, out int EWSRestPeriod, out int EWSCallThresold)
+        private static void LoadFromConfiguration(out int EWSMaxBurstTime, out int EWSRestPeriod, out int EWSCallThresold)
         {
             var appSettings = System.Configuration.ConfigurationManager.AppSettings;
             Int32.TryParse(appSettings["EWSMaxBurstTime"], out EWSMaxBurstTime);
@@ -756,16 +756,16 @@ namespace ExchPstExport.EWS
         static RateLimiter()
         {
             Int32 EWSMaxBurstTime, EWSRestPeriod, EWSCallThresold;
-            LoadFromConfiguaration(out EWSMaxBurstTime, out EWSRestPeriod, out EWSCallThresold);
+            LoadFromConfiguration(out EWSMaxBurstTime, out EWSRestPeriod, out EWSCallThresold);
             // The argument order maps EWSMaxBurstTime to the window length, EWSRestPeriod to the
             // pause, and EWSCallThresold to the idle gap that starts a new window.
             General = new RateLimiter(EWSMaxBurstTime, EWSRestPeriod, EWSCallThresold);
         }
         #region constructor
 
-        public RateLimiter(int duraction, int sleepingPeriod, int restPeriod)
+        public RateLimiter(int duration, int sleepingPeriod, int restPeriod)
         {
-            Reset(duraction, sleepingPeriod, restPeriod);
+            Reset(duration, sleepingPeriod, restPeriod);
         }
         #endregion
 
@@ -773,11 +773,11 @@ namespace ExchPstExport.EWS
         /// Replaces the periods and starts a fresh window at the current time, under the lock, so a
         /// concurrent CheckAndWait sees either all old or all new values.
         /// </summary>
-        public void Reset(int duraction, int sleepingPeriod, int restPeriod)
+        public void Reset(int duration, int sleepingPeriod, int restPeriod)
         {
             lock (_lock)
             {
-                _duraction = duraction;
+                _duration = duration;
                 _sleepingPeriod = sleepingPeriod;
                 _restPeriod = restPeriod;
                 _lastCallTime = DateTime.Now;
@@ -786,7 +786,7 @@ namespace ExchPstExport.EWS
         }
         /// <summary>
         /// Tracks a burst window. A gap longer than _restPeriod since the previous call starts a
-        /// new window, and once the current window is older than _duraction, the caller sleeps
+        /// new window, and once the current window is older than _duration, the caller sleeps
         /// _sleepingPeriod and a new window begins. Example with 10000, 3000 and 1000: calls every
         /// 500 ms keep one window open and the first call after 10 s waits 3 s, while a 2 s pause
         /// between calls restarts the window with no wait.
@@ -801,7 +801,7 @@ namespace ExchPstExport.EWS
                     _lastWindowTime = DateTime.Now;
                 }
                 // reach window limit to rest (sleep) SleepingPeriod
-                if (DateTime.Now > _lastWindowTime.AddMilliseconds(_duraction))
+                if (DateTime.Now > _lastWindowTime.AddMilliseconds(_duration))
                 {
                     // The sleep happens while holding the lock, so other threads calling in at the
                     // same time wait behind it as well.

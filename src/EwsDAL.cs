@@ -267,12 +267,12 @@ namespace ExchPstExport.EWS
         /// Renders bytes as uppercase two-digit hex with no separators. For example, {0x0A, 0xFF}
         /// gives "0AFF"; the builder capacity is only an initial size.
         /// </summary>
-        private static String HrArrayToString(Byte[] bit)
+        private static String HrArrayToString(Byte[] bytes)
         {
             StringBuilder result = new StringBuilder(11 * 4);
-            foreach (Byte fmt in bit)
+            foreach (Byte value in bytes)
             {
-                result.Append(fmt.ToString("X2"));
+                result.Append(value.ToString("X2"));
             }
 
             return result.ToString();
@@ -1045,7 +1045,7 @@ namespace ExchPstExport.EWS
 
                 Utilities.debug("Subject: " + exchangeData.Subject);
 
-                if (!this.IsSentTimeWitinCutOffTimeRange(updateEmailDelegate, status, exchangeData, item))
+                if (!this.IsSentTimeWithinCutOffTimeRange(updateEmailDelegate, status, exchangeData, item))
                 {                    
                     continue;
                 }
@@ -1167,7 +1167,7 @@ namespace ExchPstExport.EWS
         /// exported. Messages outside them are counted as skipped and reported to the progress
         /// delegate.
         /// </summary>
-        bool IsSentTimeWitinCutOffTimeRange(EmailUpdateDelegate updateEmailDelegate, Status status, ExchangeItemData exchangeData, ItemType item)
+        bool IsSentTimeWithinCutOffTimeRange(EmailUpdateDelegate updateEmailDelegate, Status status, ExchangeItemData exchangeData, ItemType item)
         {
             if (item.DateTimeSent < cutoffTimeStart || item.DateTimeSent > cutoffTimeEnd)
             {
