@@ -384,7 +384,7 @@ namespace ExchPstExport.EWS
             dit.ItemIds = itemIds;
             dit.DeleteType = DisposalType.HardDelete;
 
-            var diResponse = RateLimiter.General.Call(() => { return binding.DeleteItem(dit); });
+            RateLimiter.General.Call(() => { return binding.DeleteItem(dit); });
         }
 
         /// <summary>
@@ -453,8 +453,6 @@ namespace ExchPstExport.EWS
             displayName.FieldURI = UnindexedFieldURIType.folderDisplayName;
             ConstantValueType consFolderName = new ConstantValueType();
             consFolderName.Value = szFolderName;
-            FieldURIOrConstantType constantValue = new FieldURIOrConstantType();
-            constantValue.Item = consFolderName;
 
             ContainsExpressionType containsExpression = new ContainsExpressionType();
             containsExpression.Constant = consFolderName;
@@ -483,7 +481,7 @@ namespace ExchPstExport.EWS
                 BaseFolderType[] fta = ((FindFolderResponseMessageType)rmta[0]).RootFolder.Folders;
                 if (fta.GetLength(0) > 0)
                 {
-                    return (BaseFolderType)fta[0];
+                    return fta[0];
                 }
                 return null;
             }
@@ -522,8 +520,7 @@ namespace ExchPstExport.EWS
 
             GetFolderResponseType response = RateLimiter.General.Call(() => { return esb.GetFolder(gftRoot); });
 
-            var item = response.ResponseMessages.Items[0];
-            ResponseMessageType responseGftRoot = (ResponseMessageType)item; //for get root folder id
+            ResponseMessageType responseGftRoot = response.ResponseMessages.Items[0]; //for get root folder id
             if (((FolderInfoResponseMessageType)responseGftRoot).ResponseClass == ResponseClassType.Success)
             {
                 return ((FolderInfoResponseMessageType)responseGftRoot).Folders[0].FolderId.Id;

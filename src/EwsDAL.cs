@@ -983,7 +983,7 @@ namespace ExchPstExport.EWS
 
             request.ItemShape = new ItemResponseShapeType();
             request.ItemShape.BaseShape = DefaultShapeNamesType.IdOnly;
-            request.ItemShape.AdditionalProperties = new BasePathToElementType[] { (property) };
+            request.ItemShape.AdditionalProperties = new BasePathToElementType[] { property };
             request.ItemIds = itemIds.ToArray();
 
             try

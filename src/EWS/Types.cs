@@ -335,13 +335,6 @@ namespace ExchPstExport.EWS.EWS
         public string Value;
     }
 
-    [XmlType(Namespace = Ns.Types)]
-    public class FieldURIOrConstantType
-    {
-        [XmlElement("Constant", typeof(ConstantValueType))]
-        public object Item;
-    }
-
     [XmlInclude(typeof(ContainsExpressionType))]
     [XmlType(Namespace = Ns.Types)]
     public abstract class SearchExpressionType
