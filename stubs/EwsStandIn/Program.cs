@@ -56,7 +56,6 @@ namespace EwsStandIn
         {
             this.port = port;
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.AuthenticationSchemes = AuthenticationSchemes.Basic;
             listener.Start();
             new Thread(() =>
             {
@@ -79,8 +78,16 @@ namespace EwsStandIn
         {
             string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
             string path = context.Request.Url.AbsolutePath.ToLowerInvariant();
-            // The Basic credentials "DOMAIN\user:password" name the account user@DOMAIN (read from
-            // the header, as Mono's listener drops the domain).
+            // Asks for Basic credentials itself: Mono's listener, when it does, now and then loses
+            // the next request after its own 401, and GetContext then waits for good.
+            if (context.Request.Headers["Authorization"] == null)
+            {
+                context.Response.StatusCode = 401;
+                context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"EwsStandIn\"");
+                context.Response.Close();
+                return;
+            }
+            // The Basic credentials "DOMAIN\user:password" name the account user@DOMAIN.
             string credentials = Encoding.UTF8.GetString(Convert.FromBase64String(context.Request.Headers["Authorization"].Substring(6)));
             string[] parts = credentials.Substring(0, credentials.IndexOf(':')).Split('\\');
             string account = parts.Length > 1 ? parts[1] + "@" + parts[0] : parts[0];
